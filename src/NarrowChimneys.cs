@@ -77,7 +77,7 @@ namespace NarrowChimneys
     /// </summary>
     [HarmonyPatch(typeof(WearNTear), "Awake")] internal static class ChimneyWearAwakePatch { static void Postfix(WearNTear __instance, float ___m_support) { ChimneyDiagnostics.Report(__instance, "Awake", ___m_support, false); } }
     [HarmonyPatch(typeof(WearNTear), "UpdateSupport")] internal static class ChimneySupportPatch { static void Postfix(WearNTear __instance, float ___m_support) { ChimneyDiagnostics.Report(__instance, "support update", ___m_support, false); } }
-    [HarmonyPatch(typeof(WearNTear), "OnPlaced")] internal static class ChimneyPlacedPatch { static void Postfix(WearNTear __instance, float ___m_support) { ChimneyDiagnostics.Report(__instance, "OnPlaced", ___m_support, true); } }
+    [HarmonyPatch(typeof(WearNTear), "OnPlaced")] internal static class ChimneyPlacedPatch { static void Postfix(WearNTear __instance, float ___m_support) { ChimneyDiagnostics.Report(__instance, "OnPlaced", ___m_support, true); if (NarrowChimneysPlugin.SupportWarnings.Value && ChimneyDiagnostics.IsChimney(__instance) && Player.m_localPlayer != null && ___m_support < (float)AccessTools.Method(typeof(WearNTear), "GetMinSupport").Invoke(__instance, null)) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Слабая опора дымохода: деталь может обрушиться. Добавьте опору снизу или кронштейн."); } }
     /// <summary>
     /// Evidence is stored before the forced report, so that report already shows the current hit. A
     /// null hitData is logged as such and not dereferenced.

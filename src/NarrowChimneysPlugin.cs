@@ -14,7 +14,7 @@ namespace NarrowChimneys
     public sealed class NarrowChimneysPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also the Harmony instance id, so UnpatchSelf removes only patches made under it.
+        /// Also the Harmony instance id, so UnpatchAll(Id) removes only patches made under it.
         /// </summary>
         internal const string Id = "com.community.narrowchimneys";
         internal static ManualLogSource Log;
@@ -133,7 +133,7 @@ namespace NarrowChimneys
             {
                 // Never leave a half-patched native smoke controller; otherwise the
                 // failing composite transpiler can strand all new Smoke objects.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(Id);
                 Log.LogError($"Patch installation failed; patches rolled back: {ex}");
             }
         }
@@ -166,7 +166,7 @@ namespace NarrowChimneys
         /// <summary>
         /// harmony is null if Awake never ran.
         /// </summary>
-        private void OnDestroy() { harmony?.UnpatchSelf(); }
+        private void OnDestroy() { harmony?.UnpatchAll(Id); }
     }
 
     internal sealed class SharedResourceCache<T> where T : class
