@@ -30,7 +30,7 @@ internal static class Program
             Console.WriteLine($"  {prefab.name}: {piece.m_name} — {string.Join(", ", piece.m_resources.Select(r => $"{r.m_resItem.name} x{r.m_amount}"))}");
         }
 
-        UnityEngine.Object.Instantiate(scene.GetPrefab("fire_pit"), Vector3.zero, Quaternion.identity);
+        SmokeSpawner outlet = UnityEngine.Object.Instantiate(scene.GetPrefab("fire_pit"), Vector3.zero, Quaternion.identity).GetComponentsInChildren<SmokeSpawner>()[0];
         // Each piece snaps its Bottom onto the Top snap point of the one below, as a player would.
         float height = 0f;
         var placed = new List<GameObject>();
@@ -45,7 +45,7 @@ internal static class Program
             height += top ? top.localPosition.y : 1f;
         }
 
-        // A puff counts as out once it is above the stack, or beside it past the widest exit.
+        // A puff counts as out once it is above the stack, or beside it past the roof's overhang.
         var fates = new Dictionary<Smoke, string>();
         int made = 0;
         for (int frame = 0; frame < seconds / EngineLoop.FrameTime; frame++)
@@ -55,11 +55,10 @@ internal static class Program
             {
                 if (!fates.ContainsKey(smoke)) { fates[smoke] = "inside"; made++; }
                 Vector3 p = smoke.transform.position;
-                if (fates[smoke] == "inside") fates[smoke] = p.y > height + 0.1f ? "top" : Mathf.Max(Mathf.Abs(p.x), Mathf.Abs(p.z)) > 1f ? "sides" : "inside";
+                if (fates[smoke] == "inside") fates[smoke] = p.y > height + 0.1f ? "top" : Mathf.Max(Mathf.Abs(p.x), Mathf.Abs(p.z)) > 0.7f ? "sides" : "inside";
             }
         }
-        int spawnsTried = (int)(seconds / 0.5f);
-        Console.WriteLine($"After {seconds} s: puffs made {made}; left the stack through the sides {fates.Values.Count(f => f == "sides")}, through the top {fates.Values.Count(f => f == "top")}; still inside {Smoke.Instances.Count(x => fates[x] == "inside")}, faded inside {fates.Count(f => f.Value == "inside" && !f.Key)}");
+        Console.WriteLine($"After {seconds} s: puffs made {made}, refused {outlet.m_refused}; left the stack through the sides {fates.Values.Count(f => f == "sides")}, through the top {fates.Values.Count(f => f == "top")}; still inside {Smoke.Instances.Count(x => fates[x] == "inside")}, faded inside {fates.Count(f => f.Value == "inside" && !f.Key)}");
         Console.WriteLine("Messages shown to the player: " + (Player.m_localPlayer.m_messages.Count == 0 ? "none" : string.Join(" | ", Player.m_localPlayer.m_messages)));
         EngineLoop.Quit();
         return 0;

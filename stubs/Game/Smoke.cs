@@ -41,6 +41,8 @@ public class SmokeSpawner : MonoBehaviour
     public GameObject m_smokePrefab;
     public float m_interval = 0.5f, m_testRadius = 0.5f, m_spawnRadius;
     public LayerMask m_testMask;
+    /// <summary>Spawns that made no puff, for the start's report.</summary>
+    public int m_refused;
     private float m_time;
 
     // A random start keeps outlets lit together out of step.
@@ -63,7 +65,7 @@ public class SmokeSpawner : MonoBehaviour
 
     // The single Instantiate call here may be replaced by one that refuses the puff (returns null).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Spawn() { Instantiate<GameObject>(m_smokePrefab, transform.position + Random.insideUnitSphere * m_spawnRadius, Random.rotation); }
+    private void Spawn() { if (!Instantiate<GameObject>(m_smokePrefab, transform.position + Random.insideUnitSphere * m_spawnRadius, Random.rotation)) m_refused++; }
 }
 
 public class SmokeRenderer : MonoBehaviour

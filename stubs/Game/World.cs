@@ -63,7 +63,7 @@ public static class World
 
         GameObject smoke = Make("smoke_ball", Holder.transform, "smoke");
         Rigidbody body = smoke.AddComponent<Rigidbody>();
-        body.useGravity = false; body.linearDamping = 0.5f;
+        body.useGravity = false; body.linearDamping = 2f;
         smoke.AddComponent<SphereCollider>().radius = 0.4f;
         Smoke puff = smoke.AddComponent<Smoke>();
         puff.m_vel = new Vector3(0f, 0.3f, 0f); puff.m_force = 0.6f; puff.m_ttl = 10f; puff.m_fadetime = 3f;
