@@ -270,6 +270,7 @@ namespace UnityEngine
         {
             Broadcast("OnApplicationQuit");
             foreach (GameObject g in GameObject.all.ToArray()) if (g && g.transform.parent is null) Object.DestroyImmediate(g);
+            Object.FlushDestroyed();
         }
 
         private static void Broadcast(string message)
