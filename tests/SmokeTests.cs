@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -63,16 +64,19 @@ namespace NarrowChimneys.Tests
         }
 
         [Fact]
-        public void EmissionIsRefusedAtTheActiveLimitAndTheTotalsAreReported()
+        public void EmissionIsRefusedByRateSourceTurnAndActiveCountAndTheTotalsAreReported()
         {
-            using (Game.Set(NarrowChimneysPlugin.MaximumSmoke, 8))
+            string Totals() => Regex.Matches(Game.Log.ToString(), "deniedActive=(\\d+), deniedRate=(\\d+), deniedTurn=(\\d+)").Last().Value;
             using (Game.Set(NarrowChimneysPlugin.Diagnostics, true))
             {
-                SmokeSpawner outlet = Fire(70f);
-                EngineLoop.RunSeconds(5.5f);
+                SmokeSpawner first = Fire(70f), second = Fire(74f);
+                using (Game.Set(NarrowChimneysPlugin.MaximumSpawns, 1f)) EngineLoop.RunSeconds(5.5f);
+                Assert.Matches("deniedRate=[1-9]\\d*, deniedTurn=[1-9]", Totals());
+                Assert.True(first.m_refused > 0 && second.m_refused > 0);
+                foreach (Smoke s in Smoke.Instances.ToArray()) Object.DestroyImmediate(s.gameObject);
+                using (Game.Set(NarrowChimneysPlugin.MaximumSmoke, 8)) EngineLoop.RunSeconds(5.5f);
                 Assert.Equal(8, Smoke.Instances.Count);
-                Assert.True(outlet.m_refused > 20);
-                Assert.Matches("Smoke emission totals since plugin load: created=\\d+, deniedActive=[1-9]", Game.Log.ToString());
+                Assert.Matches("deniedActive=[1-9]", Totals());
             }
             using (Game.Set(NarrowChimneysPlugin.LimitEmission, false)) { EngineLoop.RunSeconds(1f); Assert.True(Smoke.Instances.Count > 12); }
         }
