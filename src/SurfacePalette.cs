@@ -107,13 +107,10 @@ namespace NarrowChimneys
         /// </summary>
         internal static MasonryAtlas Build(byte[] albedo, byte[] normal, int width, int height, Vector2[] coverage, int[] triangles)
         {
-            if (albedo == null || normal == null || coverage == null || triangles == null) throw new ArgumentNullException(albedo == null ? nameof(albedo) : normal == null ? nameof(normal) : coverage == null ? nameof(coverage) : nameof(triangles));
-            if (width <= 0 || height <= 0 || albedo.Length < width * height * 4 || normal.Length < width * height * 4) throw new ArgumentException("Source maps smaller than width×height RGBA");
             var rectangles = new List<Fragment>(); var seen = new HashSet<(int, int, int, int)>();
             for (int index = 0; index + 2 < triangles.Length; index += 3)
             {
                 int a = triangles[index], b = triangles[index + 1], c = triangles[index + 2];
-                if (a < 0 || b < 0 || c < 0 || a >= coverage.Length || b >= coverage.Length || c >= coverage.Length) continue;
                 Vector2 min = Vector2.Min(coverage[a], Vector2.Min(coverage[b], coverage[c])), max = Vector2.Max(coverage[a], Vector2.Max(coverage[b], coverage[c]));
                 // NaN fails every comparison, so it is rejected with the triangles lying wholly
                 // outside the texture; those touch no pixel.

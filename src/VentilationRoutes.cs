@@ -36,7 +36,6 @@ namespace NarrowChimneys
         private static readonly Search search = new Search();
         private static Route current;
         private static int cursor;
-        private static bool paused;
         private static int frame = -1;
         private static int used;
 
@@ -69,8 +68,7 @@ namespace NarrowChimneys
 
         internal static void Tick()
         {
-            if (!NarrowChimneysPlugin.RouteCheck.Value) { if (!paused) Pause(); return; }
-            paused = false;
+            if (!NarrowChimneysPlugin.RouteCheck.Value) return;
             try
             {
                 // Each outlet starts at most one check per call, so a zero interval or a huge
@@ -133,16 +131,6 @@ namespace NarrowChimneys
             // Logged only on a change, since Detail builds its string even with Verbose off.
             if (verdict != Search.Verdict.Unknown && wasClosed != (verdict == Search.Verdict.Closed))
                 NarrowChimneysPlugin.Detail($"Ventilation {spawner.name}/{spawner.GetInstanceID()}: {verdict} after {search.Tested} cells at {spawner.transform.position}; blockage after {NarrowChimneysPlugin.RouteGrace.Value}s of closed results");
-        }
-
-        /// <summary>
-        /// Verdicts measured before CheckEnclosedRoute was turned off are discarded, so turning it
-        /// back on starts from fresh checks instead of an old blockage.
-        /// </summary>
-        private static void Pause()
-        {
-            paused = true; current = null;
-            foreach (Route route in routes) { route.ClosedSince = float.NaN; route.Next = 0f; }
         }
 
         /// <summary>

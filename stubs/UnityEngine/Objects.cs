@@ -229,8 +229,6 @@ namespace UnityEngine
             Vector3 v = Quaternion.Inverse(turn) * ((parent is null ? p : parent.InverseTransformPoint(p)) - local);
             return new Vector3(v.x / scale.x, v.y / scale.y, v.z / scale.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         internal int WorldVersion { get { int v = version; for (Transform t = parent; t is not null; t = t.parent) v = Math.Max(v, t.version); return v; } }
     }
 
@@ -298,8 +296,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         // Lines are drawn in the scene view only, which the stand-in does not have.
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }

@@ -38,17 +38,6 @@ namespace UnityEngine
             bounds = new Bounds(vertices[0], Vector3.zero);
             foreach (Vector3 v in vertices) bounds.Encapsulate(v);
         }
-        public void RecalculateNormals()
-        {
-            var sum = new Vector3[vertices.Length];
-            foreach (int[] s in subMeshes)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 n = Vector3.Cross(vertices[s[i + 1]] - vertices[s[i]], vertices[s[i + 2]] - vertices[s[i]]);
-                    sum[s[i]] += n; sum[s[i + 1]] += n; sum[s[i + 2]] += n;
-                }
-            normals = sum.Select(n => n.normalized).ToArray();
-        }
         // Tangents only feed the renderer's normal mapping, which the stand-in does not draw.
         public void RecalculateTangents() { }
     }
@@ -74,7 +63,6 @@ namespace UnityEngine
         public Color startColor, endColor;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public sealed class Shader : Object
@@ -106,20 +94,16 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; name = source.name; renderQueue = source.renderQueue; values = new Dictionary<string, object>(source.values); keywords = new HashSet<string>(source.keywords); }
         public bool HasProperty(string name) => shader && shader.properties.Contains(name);
         private T Get<T>(string key, T fallback) => values.TryGetValue(key, out object v) ? (T)v : fallback;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => values[name + "_ST.scale"] = value;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => values[name + "_ST.offset"] = value;
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetFloat(string name, float value) => values[name] = value;
-        public Color GetColor(string name) => Get(name, Color.white);
         public void SetColor(string name, Color value) => values[name] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGBA32, ARGB32 }
@@ -146,8 +130,6 @@ namespace UnityEngine
         { this.width = width; this.height = height; pixels = new Color32[width * height]; }
         public void SetPixels32(Color32[] colors) => pixels = colors.ToArray();
         public Color32[] GetPixels32() => pixels.ToArray();
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = new Color32((byte)(Mathf.Clamp01(color.r) * 255f), (byte)(Mathf.Clamp01(color.g) * 255f), (byte)(Mathf.Clamp01(color.b) * 255f), (byte)(Mathf.Clamp01(color.a) * 255f));
-        public Color GetPixel(int x, int y) { Color32 c = pixels[y * width + x]; return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f); }
         // Mipmaps and the upload to the device are not modelled; the pixels are already the texture.
         public void Apply() { }
         /// <summary>Copies a block of the active render texture into this one.</summary>
@@ -185,10 +167,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
+        // Drawing a sprite is the renderer's part; the stand-in keeps only the texture it shows.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, name = texture.name };
     }
 }
