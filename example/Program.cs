@@ -48,17 +48,18 @@ internal static class Program
         // A puff counts as out once it is above the stack, or beside it past the roof's overhang.
         var fates = new Dictionary<Smoke, string>();
         int made = 0;
+        float last = float.NaN;
         for (int frame = 0; frame < seconds / EngineLoop.FrameTime; frame++)
         {
             EngineLoop.RunFrames(1);
             foreach (Smoke smoke in Smoke.Instances)
             {
-                if (!fates.ContainsKey(smoke)) { fates[smoke] = "inside"; made++; }
+                if (!fates.ContainsKey(smoke)) { fates[smoke] = "inside"; made++; last = Time.time; }
                 Vector3 p = smoke.transform.position;
                 if (fates[smoke] == "inside") fates[smoke] = p.y > height + 0.1f ? "top" : Mathf.Max(Mathf.Abs(p.x), Mathf.Abs(p.z)) > 0.7f ? "sides" : "inside";
             }
         }
-        Console.WriteLine($"After {seconds} s: puffs made {made}, refused {outlet.m_refused}; left the stack through the sides {fates.Values.Count(f => f == "sides")}, through the top {fates.Values.Count(f => f == "top")}; still inside {Smoke.Instances.Count(x => fates[x] == "inside")}, faded inside {fates.Count(f => f.Value == "inside" && !f.Key)}");
+        Console.WriteLine($"After {seconds} s: puffs made {made}, refused {outlet.m_refused}; left the stack through the sides {fates.Values.Count(f => f == "sides")}, through the top {fates.Values.Count(f => f == "top")}; still inside {Smoke.Instances.Count(x => fates[x] == "inside")}, faded inside {fates.Count(f => f.Value == "inside" && !f.Key)}; last puff made at {last:F1} s");
         Console.WriteLine("Messages shown to the player: " + (Player.m_localPlayer.m_messages.Count == 0 ? "none" : string.Join(" | ", Player.m_localPlayer.m_messages)));
         EngineLoop.Quit();
         return 0;

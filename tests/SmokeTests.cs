@@ -112,7 +112,7 @@ namespace NarrowChimneys.Tests
             using (Game.Set(NarrowChimneysPlugin.RouteGrace, 1f))
             {
                 Game.Place("NC_Chimney", 100f);
-                Game.Box(100f, 1.1f, new Vector3(1.2f, 0.2f, 1.2f));
+                Game.Place("stone_floor_2x2", 100f, 1f);
                 SmokeSpawner closed = Fire(100f), open = Fire(104f);
                 EngineLoop.RunSeconds(2f);
                 foreach (Smoke s in Smoke.Instances.ToArray()) Object.DestroyImmediate(s.gameObject);

@@ -8,7 +8,7 @@ public static class World
 {
     /// <summary>Inactive parent of every prefab and item, so none of them wakes or collides.</summary>
     public static GameObject Holder;
-    /// <summary>The scene prefabs: stone_wall_1x1, smoke_ball and fire_pit.</summary>
+    /// <summary>The scene prefabs: stone_wall_1x1, stone_floor_2x2, smoke_ball and fire_pit.</summary>
     public static List<GameObject> Prefabs = new List<GameObject>();
     /// <summary>The items: Stone, Iron and Hammer.</summary>
     public static List<GameObject> Items = new List<GameObject>();
@@ -61,6 +61,15 @@ public static class World
         solid.transform.localPosition = new Vector3(0f, 0.5f, 0f);
         solid.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.25f);
 
+        // A floor slab, which also closes a shaft from above.
+        GameObject floor = Make("stone_floor_2x2", Holder.transform, "piece");
+        floor.AddComponent<Piece>().m_name = "Stone floor 2x2";
+        floor.AddComponent<ZNetView>();
+        floor.AddComponent<WearNTear>().m_materialType = WearNTear.MaterialType.Stone;
+        GameObject slab = Make("collider", floor.transform, "piece");
+        slab.transform.localPosition = new Vector3(0f, 0.125f, 0f);
+        slab.AddComponent<BoxCollider>().size = new Vector3(2f, 0.25f, 2f);
+
         GameObject smoke = Make("smoke_ball", Holder.transform, "smoke");
         Rigidbody body = smoke.AddComponent<Rigidbody>();
         body.useGravity = false; body.linearDamping = 2f;
@@ -75,7 +84,7 @@ public static class World
         SmokeSpawner spawner = outlet.AddComponent<SmokeSpawner>();
         spawner.m_smokePrefab = smoke; spawner.m_interval = 0.5f; spawner.m_testRadius = 0.5f; spawner.m_spawnRadius = 0.25f;
         spawner.m_testMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-        Prefabs = new List<GameObject> { wall, smoke, fire };
+        Prefabs = new List<GameObject> { wall, floor, smoke, fire };
 
         // A 200 m square slab whose top is at y = 0.
         Ground = Make("terrain", null, "terrain");
