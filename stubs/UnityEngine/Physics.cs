@@ -32,7 +32,6 @@ namespace UnityEngine
         // Shape settings changed since the bounds were cached.
         protected bool shapeChanged = true;
         private bool Changed { get { bool c = shapeChanged; shapeChanged = false; return c; } }
-        internal Vector3 Corner(Vector3 local, Vector3 sign) => transform.TransformPoint(local + Vector3.Scale(sign, Vector3.one));
         protected static Bounds Around(IEnumerable<Vector3> points)
         {
             bool first = true; var b = new Bounds();
