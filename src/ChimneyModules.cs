@@ -97,14 +97,11 @@ namespace NarrowChimneys
             }
             if (!holder) return false;
             Transform frame = holder.transform;
-            if (!ModuleVentRoutes.Choose(holder.Kind, Numeric(local), radius,
-                (start, end, r) => segment(Numeric(frame.TransformPoint(Unity(start))), Numeric(frame.TransformPoint(Unity(end))), r),
+            if (!ModuleVentRoutes.Choose(holder.Kind, SmokeGuidance.Numeric(local), radius,
+                (start, end, r) => segment(SmokeGuidance.Numeric(frame.TransformPoint(SmokeGuidance.Unity(start))), SmokeGuidance.Numeric(frame.TransformPoint(SmokeGuidance.Unity(end))), r),
                 out System.Numerics.Vector3 chosen)) return false;
-            target = frame.TransformPoint(Unity(chosen));
+            target = frame.TransformPoint(SmokeGuidance.Unity(chosen));
             return true;
         }
-
-        private static Vector3 Unity(System.Numerics.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
-        private static System.Numerics.Vector3 Numeric(Vector3 v) => new System.Numerics.Vector3(v.x, v.y, v.z);
     }
 }

@@ -210,11 +210,11 @@ namespace NarrowChimneys
             { guiding = false; NarrowChimneysPlugin.ErrorOnce("Smoke guidance failed", error); }
         }
 
-        private static Vector3 Unity(System.Numerics.Vector3 v)
+        internal static Vector3 Unity(System.Numerics.Vector3 v)
         {
             return new Vector3(v.X, v.Y, v.Z);
         }
-        private static System.Numerics.Vector3 Numeric(Vector3 v)
+        internal static System.Numerics.Vector3 Numeric(Vector3 v)
         {
             return new System.Numerics.Vector3(v.x, v.y, v.z);
         }

@@ -54,7 +54,7 @@ namespace NarrowChimneys
                 if (!visible || !material) return;
                 System.Numerics.Vector3[] exits = ModuleVentRoutes.Exits(kind);
                 outlines = new LineRenderer[exits.Length];
-                for (int i = 0; i < exits.Length; i++) outlines[i] = Line(piece, new Vector3(exits[i].X, exits[i].Y, exits[i].Z), i);
+                for (int i = 0; i < exits.Length; i++) outlines[i] = Line(piece, SmokeGuidance.Unity(exits[i]), i);
             }
             foreach (LineRenderer line in outlines)
                 if (line) { if (material) line.sharedMaterial = material; line.enabled = visible; }
