@@ -94,13 +94,15 @@ namespace NarrowChimneys
     {
         internal const string PrefabName = "NC_Chimney";
         private static readonly Dictionary<ModuleKind, Mesh> models = new Dictionary<ModuleKind, Mesh>();
+        private static readonly Dictionary<(ModuleKind, int), Mesh> collisionModels = new Dictionary<(ModuleKind, int), Mesh>();
 
         internal static void ReleaseVisualCache()
         {
-            // Destroying the shared meshes removes them from every prefab built with them. The
-            // next Create rebuilds one per kind.
+            // Destroying the shared display and collision meshes removes them from every prefab
+            // built with them. The next Create rebuilds them per kind.
             foreach (var mesh in models.Values) if (mesh) UnityEngine.Object.Destroy(mesh);
-            models.Clear();
+            foreach (var mesh in collisionModels.Values) if (mesh) UnityEngine.Object.Destroy(mesh);
+            models.Clear(); collisionModels.Clear();
         }
 
         internal static GameObject Create(GameObject template, Transform storage, ModuleDefinition definition)
@@ -156,7 +158,11 @@ namespace NarrowChimneys
                     if (collision.Mesh != null)
                     {
                         var meshCollider = collisionObject.AddComponent<MeshCollider>();
-                        meshCollider.sharedMesh = CreateMesh(collision.Mesh, true);
+                        // Cached like the display mesh, so a rebuild or a failed build leaves no
+                        // extra native mesh behind.
+                        if (!collisionModels.TryGetValue((definition.Kind, collisionIndex), out Mesh collisionMesh) || !collisionMesh)
+                            collisionModels[(definition.Kind, collisionIndex)] = collisionMesh = CreateMesh(collision.Mesh, true);
+                        meshCollider.sharedMesh = collisionMesh;
                         // The non-convex mesh collider is accepted because Validate rejects any
                         // attached rigidbody.
                         meshCollider.convex = false;

@@ -29,9 +29,10 @@ namespace NarrowChimneys.Tests
             Assert.All(targets, m => Assert.Contains(NarrowChimneysPlugin.Id, Harmony.GetPatchInfo(m).Owners));
 
             Mesh mesh = Game.Scene.GetPrefab("NC_Chimney").GetComponentsInChildren<MeshFilter>(true)[0].sharedMesh;
+            Mesh collision = Game.Scene.GetPrefab("NC_ChimneyRoof").GetComponentsInChildren<MeshCollider>(true)[0].sharedMesh;
             EngineLoop.Quit();
             Assert.Null(StoneMaterials.Current(false));
-            Assert.False(mesh);
+            Assert.False(mesh); Assert.False(collision);
             Assert.All(targets, m => Assert.Null(Harmony.GetPatchInfo(m)?.Owners.FirstOrDefault(o => o == NarrowChimneysPlugin.Id)));
 
             File.WriteAllText(file, text.Replace("ColliderRadiusMultiplier = 0.25", "ColliderRadiusMultiplier = 7").Replace("Profile = Dense", "Profile = Performance"));
