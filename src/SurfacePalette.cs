@@ -89,7 +89,8 @@ namespace NarrowChimneys
     internal sealed class MasonryAtlas
     {
         // 46-pixel tiles start 9 pixels into their 64-pixel cells, as ChimneyGeometry.Face expects.
-        private const int Size = 256, Cell = 64, Inset = 9;
+        internal const int Size = 256;
+        private const int Cell = 64, Inset = 9;
 
         internal readonly struct Fragment
         {
