@@ -43,112 +43,109 @@ internal sealed class ChimneyGeometry
 
   internal static ChimneyGeometry Build()
   {
-    ChimneyGeometry chimneyGeometry = new ChimneyGeometry();
+    ChimneyGeometry geometry = new ChimneyGeometry();
     for (int i = 0; i < 6; i++)
     {
-      float num = ((float)i + 0.5f) / 6f;
+      float y = (i + 0.5f) / 6f;
       // Even courses split the width into two 0.5 bricks and odd courses into 0.25, 0.5, 0.25,
       // which staggers the vertical joints.
-      float[] array = ((i % 2 == 0) ? new float[3] { -0.5f, 0f, 0.5f } : new float[4] { -0.5f, -0.25f, 0.25f, 0.5f });
-      for (int j = 0; j < array.Length - 1; j++)
+      float[] joints = ((i % 2 == 0) ? new float[3] { -0.5f, 0f, 0.5f } : new float[4] { -0.5f, -0.25f, 0.25f, 0.5f });
+      for (int j = 0; j < joints.Length - 1; j++)
       {
-        int[] array2 = new int[2] { -1, 1 };
-        foreach (int num2 in array2)
+        foreach (int side in new[] { -1, 1 })
         {
           // Height 0.15466668 is the 1/6 course minus a 0.012 joint. Shade runs from 0.82 to 1.0
           // in 0.045 steps.
-          chimneyGeometry.Brick(new Vector3((array[j] + array[j + 1]) / 2f, num, (float)num2 * 0.375f), new Vector3(array[j + 1] - array[j] - 0.014f, 0.15466668f, 0.24f), 0.82f + (float)((i + j) % 5) * 0.045f);
+          geometry.Brick(new Vector3((joints[j] + joints[j + 1]) / 2f, y, side * 0.375f), new Vector3(joints[j + 1] - joints[j] - 0.014f, 0.15466668f, 0.24f), 0.82f + ((i + j) % 5) * 0.045f);
         }
       }
-      int[] array3 = new int[2] { -1, 1 };
-      foreach (int num3 in array3)
+      foreach (int side in new[] { -1, 1 })
       {
         // Side bricks are 0.49 deep so they fit between the front and back bricks at z ±0.375.
-        chimneyGeometry.Brick(new Vector3((float)num3 * 0.375f, num, 0f), new Vector3(0.24f, 0.15466668f, 0.49f), 0.84f + (float)(i % 4) * 0.05f);
+        geometry.Brick(new Vector3(side * 0.375f, y, 0f), new Vector3(0.24f, 0.15466668f, 0.49f), 0.84f + (i % 4) * 0.05f);
       }
     }
     // Outer half-width 0.45 and inner 0.29 lie inside the brick band 0.255..0.495. The mortar
     // therefore shows only through the 0.014 and 0.012 joints.
-    chimneyGeometry.MortarRing(0f, 1f, 0.45f, 0.29f);
-    return chimneyGeometry;
+    geometry.MortarRing(0f, 1f, 0.45f, 0.29f);
+    return geometry;
   }
 
   internal void MortarRing(float bottom, float height, float outer, float inner)
   {
-    Vector3[] array = new Vector3[4]
+    Vector3[] outerCorners = new Vector3[4]
     {
       new Vector3(0f - outer, 0f, 0f - outer),
       new Vector3(outer, 0f, 0f - outer),
       new Vector3(outer, 0f, outer),
       new Vector3(0f - outer, 0f, outer)
     };
-    Vector3[] array2 = new Vector3[4]
+    Vector3[] innerCorners = new Vector3[4]
     {
       new Vector3(0f - inner, 0f, 0f - inner),
       new Vector3(inner, 0f, 0f - inner),
       new Vector3(inner, 0f, inner),
       new Vector3(0f - inner, 0f, inner)
     };
-    Vector3 centre = new Vector3(0f, bottom, 0f);
-    Vector3 centre2 = new Vector3(0f, bottom + height, 0f);
+    Vector3 lower = new Vector3(0f, bottom, 0f);
+    Vector3 upper = new Vector3(0f, bottom + height, 0f);
     for (int i = 0; i < 4; i++)
     {
-      int num = (i + 1) % 4;
-      Vector3 vector = Vector3.Normalize(array[i] + array[num]);
+      int next = (i + 1) % 4;
+      Vector3 outward = Vector3.Normalize(outerCorners[i] + outerCorners[next]);
       // Outward is passed explicitly because the points are absolute. The centroid test would flip
       // the inner walls and the caps.
       Face(new Vector3[4]
       {
-        array[i] + centre,
-        array[num] + centre,
-        array[num] + centre2,
-        array[i] + centre2
-      }, Vector3.Zero, 0.35f, vector);
+        outerCorners[i] + lower,
+        outerCorners[next] + lower,
+        outerCorners[next] + upper,
+        outerCorners[i] + upper
+      }, Vector3.Zero, 0.35f, outward);
       Face(new Vector3[4]
       {
-        array2[i] + centre,
-        array2[num] + centre,
-        array2[num] + centre2,
-        array2[i] + centre2
-      }, Vector3.Zero, 0.35f, -vector);
+        innerCorners[i] + lower,
+        innerCorners[next] + lower,
+        innerCorners[next] + upper,
+        innerCorners[i] + upper
+      }, Vector3.Zero, 0.35f, -outward);
       Face(new Vector3[4]
       {
-        array[i] + centre2,
-        array[num] + centre2,
-        array2[num] + centre2,
-        array2[i] + centre2
+        outerCorners[i] + upper,
+        outerCorners[next] + upper,
+        innerCorners[next] + upper,
+        innerCorners[i] + upper
       }, Vector3.Zero, 0.35f, Vector3.UnitY);
       Face(new Vector3[4]
       {
-        array[i] + centre,
-        array[num] + centre,
-        array2[num] + centre,
-        array2[i] + centre
+        outerCorners[i] + lower,
+        outerCorners[next] + lower,
+        innerCorners[next] + lower,
+        innerCorners[i] + lower
       }, Vector3.Zero, 0.35f, -Vector3.UnitY);
     }
   }
 
   internal void MortarBox(Vector3 centre, Vector3 size)
   {
-    Vector3 vector = size / 2f;
+    Vector3 half = size / 2f;
     Vector3[] surface = new Vector3[4]
     {
-      centre + new Vector3(0f - vector.X, 0f - vector.Y, 0f - vector.Z),
-      centre + new Vector3(vector.X, 0f - vector.Y, 0f - vector.Z),
-      centre + new Vector3(vector.X, vector.Y, 0f - vector.Z),
-      centre + new Vector3(0f - vector.X, vector.Y, 0f - vector.Z)
+      centre + new Vector3(0f - half.X, 0f - half.Y, 0f - half.Z),
+      centre + new Vector3(half.X, 0f - half.Y, 0f - half.Z),
+      centre + new Vector3(half.X, half.Y, 0f - half.Z),
+      centre + new Vector3(0f - half.X, half.Y, 0f - half.Z)
     };
     // Extrudes the back (-Z) face forward by size.Z, giving a box around the centre.
-    ChimneyGeometry chimneyGeometry = Prism(surface, new Vector3(0f, 0f, size.Z), 0.35f);
-    Add(chimneyGeometry, Matrix4x4.Identity);
+    Add(Prism(surface, new Vector3(0f, 0f, size.Z), 0.35f), Matrix4x4.Identity);
   }
 
   internal void Brick(Vector3 centre, Vector3 size, float shade)
   {
-    Vector3 vector = size / 2f;
+    Vector3 half = size / 2f;
     // Bevel is the smaller of 15% of the thinnest side and 0.018 to 0.022. For a 0.1547-high
     // brick, 15% is 0.0232, so the hashed value usually wins.
-    float num = Math.Min(Math.Min(size.X, Math.Min(size.Y, size.Z)) * 0.15f, 0.018f + (float)((int)Math.Abs(centre.X * 711f + centre.Y * 113f + centre.Z * 257f) % 5) * 0.001f);
+    float bevel = Math.Min(Math.Min(size.X, Math.Min(size.Y, size.Z)) * 0.15f, 0.018f + ((int)Math.Abs(centre.X * 711f + centre.Y * 113f + centre.Z * 257f) % 5) * 0.001f);
     int seed = (int)Math.Abs(centre.X * 13717f + centre.Y * 27191f + centre.Z * 7739f + size.X * 313f + size.Z * 521f);
     void StoneFace(Vector3[] points)
     {
@@ -157,10 +154,10 @@ internal sealed class ChimneyGeometry
         // The hash uses the corner offset rounded to 1e-5 plus the brick seed. A corner shared by
         // a main face, a bevel strip and a corner triangle therefore gets the same factor, so
         // those faces stay joined after jitter.
-        int num2 = ((int)Math.Round(points[j].X * 100000f) * 73856093 ^ (int)Math.Round(points[j].Y * 100000f) * 19349663 ^ (int)Math.Round(points[j].Z * 100000f) * 83492791 ^ seed) & 0x3FF;
+        int hash = ((int)Math.Round(points[j].X * 100000f) * 73856093 ^ (int)Math.Round(points[j].Y * 100000f) * 19349663 ^ (int)Math.Round(points[j].Z * 100000f) * 83492791 ^ seed) & 0x3FF;
         // Maps the 10-bit hash 0..1023 onto a pull toward the brick centre of 0 to 1.2 percent.
-        float num3 = (float)num2 / 1023f * 0.012f;
-        points[j] *= 1f - num3;
+        float pull = hash / 1023f * 0.012f;
+        points[j] *= 1f - pull;
       }
       Face(points, centre, shade);
     }
@@ -168,10 +165,10 @@ internal sealed class ChimneyGeometry
     {
       foreach (int direction in new int[2] { -1, 1 })
       {
-        int num4 = (i + 1) % 3;
-        int num5 = (i + 2) % 3;
-        Vector3[] array = new Vector3[4];
-        int[,] array2 = new int[4, 2]
+        int second = (i + 1) % 3;
+        int third = (i + 2) % 3;
+        Vector3[] corners = new Vector3[4];
+        int[,] signs = new int[4, 2]
         {
           { -1, -1 },
           { 1, -1 },
@@ -181,45 +178,45 @@ internal sealed class ChimneyGeometry
         for (int k = 0; k < 4; k++)
         {
           // Main face on axis i, inset by the bevel on the other two axes.
-          array[k] = Axis(i, (float)direction * At(vector, i)) + Axis(num4, (float)array2[k, 0] * (At(vector, num4) - num)) + Axis(num5, (float)array2[k, 1] * (At(vector, num5) - num));
+          corners[k] = Axis(i, direction * At(half, i)) + Axis(second, signs[k, 0] * (At(half, second) - bevel)) + Axis(third, signs[k, 1] * (At(half, third) - bevel));
         }
-        StoneFace(array);
+        StoneFace(corners);
       }
     }
     for (int l = 0; l < 3; l++)
     {
-      foreach (int item in new int[2] { -1, 1 })
+      foreach (int signA in new int[2] { -1, 1 })
       {
-        foreach (int item2 in new int[2] { -1, 1 })
+        foreach (int signB in new int[2] { -1, 1 })
         {
-          int num6 = (l + 1) % 3;
-          int num7 = (l + 2) % 3;
+          int second = (l + 1) % 3;
+          int third = (l + 2) % 3;
           // Bevel strip along axis l, joining the two adjacent inset main faces.
-          Vector3 vector2 = Axis(num6, (float)item * At(vector, num6)) + Axis(num7, (float)item2 * (At(vector, num7) - num));
-          Vector3 vector3 = Axis(num6, (float)item * (At(vector, num6) - num)) + Axis(num7, (float)item2 * At(vector, num7));
-          Vector3 value = Axis(l, At(vector, l) - num);
+          Vector3 edgeA = Axis(second, signA * At(half, second)) + Axis(third, signB * (At(half, third) - bevel));
+          Vector3 edgeB = Axis(second, signA * (At(half, second) - bevel)) + Axis(third, signB * At(half, third));
+          Vector3 along = Axis(l, At(half, l) - bevel);
           StoneFace(new Vector3[4]
           {
-            vector2 - value,
-            vector2 + value,
-            vector3 + value,
-            vector3 - value
+            edgeA - along,
+            edgeA + along,
+            edgeB + along,
+            edgeB - along
           });
         }
       }
     }
-    foreach (int item3 in new int[2] { -1, 1 })
+    foreach (int signX in new int[2] { -1, 1 })
     {
-      foreach (int item4 in new int[2] { -1, 1 })
+      foreach (int signY in new int[2] { -1, 1 })
       {
-        foreach (int item5 in new int[2] { -1, 1 })
+        foreach (int signZ in new int[2] { -1, 1 })
         {
           // Corner triangle closing the gap left by three bevel strips.
           StoneFace(new Vector3[3]
           {
-            new Vector3((float)item3 * vector.X, (float)item4 * (vector.Y - num), (float)item5 * (vector.Z - num)),
-            new Vector3((float)item3 * (vector.X - num), (float)item4 * vector.Y, (float)item5 * (vector.Z - num)),
-            new Vector3((float)item3 * (vector.X - num), (float)item4 * (vector.Y - num), (float)item5 * vector.Z)
+            new Vector3(signX * half.X, signY * (half.Y - bevel), signZ * (half.Z - bevel)),
+            new Vector3(signX * (half.X - bevel), signY * half.Y, signZ * (half.Z - bevel)),
+            new Vector3(signX * (half.X - bevel), signY * (half.Y - bevel), signZ * half.Z)
           });
         }
       }
@@ -228,60 +225,57 @@ internal sealed class ChimneyGeometry
 
   private void Face(Vector3[] points, Vector3 centre, float shade, Vector3? outward = null)
   {
-    Vector3 vector = Vector3.Normalize(Vector3.Cross(points[1] - points[0], points[2] - points[0]));
-    Vector3 zero = Vector3.Zero;
-    Vector3[] array = points;
-    foreach (Vector3 vector2 in array)
+    Vector3 normal = Vector3.Normalize(Vector3.Cross(points[1] - points[0], points[2] - points[0]));
+    Vector3 sum = Vector3.Zero;
+    foreach (Vector3 point in points)
     {
-      zero += vector2;
+      sum += point;
     }
     // Without an explicit outward vector, the sum of the points (relative to the centre) is the
     // outward guess. The points must then surround a centre inside the solid. Reversing changes
     // the caller's array in place.
-    if (Vector3.Dot(vector, outward ?? zero) < 0f)
+    if (Vector3.Dot(normal, outward ?? sum) < 0f)
     {
       Array.Reverse(points);
-      vector = -vector;
+      normal = -normal;
     }
     // UnitY is swapped for UnitZ on near-vertical normals because the cross product with a nearly
     // parallel axis is close to zero and normalizes badly.
-    Vector3 v = Vector3.Normalize(Vector3.Cross((Math.Abs(vector.Y) <= 0.95f) ? Vector3.UnitY : Vector3.UnitZ, vector));
-    Vector3 w = Vector3.Cross(vector, v);
-    Vector2 vector3 = new Vector2(float.MaxValue);
-    Vector2 vector4 = new Vector2(float.MinValue);
-    Vector3[] array2 = points;
-    foreach (Vector3 vector5 in array2)
+    Vector3 v = Vector3.Normalize(Vector3.Cross((Math.Abs(normal.Y) <= 0.95f) ? Vector3.UnitY : Vector3.UnitZ, normal));
+    Vector3 w = Vector3.Cross(normal, v);
+    Vector2 uvMin = new Vector2(float.MaxValue);
+    Vector2 uvMax = new Vector2(float.MinValue);
+    foreach (Vector3 point in points)
     {
-      Vector3 vector6 = centre + vector5;
-      Vector2 vector7 = new Vector2(Vector3.Dot(vector6, v), Vector3.Dot(vector6, w)) * 1.6f;
-      vector3 = Vector2.Min(vector3, vector7);
-      vector4 = Vector2.Max(vector4, vector7);
+      Vector3 world = centre + point;
+      Vector2 uv = new Vector2(Vector3.Dot(world, v), Vector3.Dot(world, w)) * 1.6f;
+      uvMin = Vector2.Min(uvMin, uv);
+      uvMax = Vector2.Max(uvMax, uv);
     }
     // Scales the face so its larger UV span fills at most 0.94 of the 46/256 (0.1796875) tile
     // width, about 43 px. Starting 9 px into a 64 px cell, it ends near 52 px and never leaves the
     // cell. The scale is capped at 1, so small faces are not enlarged.
-    float num = Math.Min(1f, 0.94f / Math.Max(0.0001f, Math.Max(vector4.X - vector3.X, vector4.Y - vector3.Y)));
+    float fit = Math.Min(1f, 0.94f / Math.Max(0.0001f, Math.Max(uvMax.X - uvMin.X, uvMax.Y - uvMin.Y)));
     // Picks one of 16 tiles from the face centre, normal and shade. Faces differing in any of
     // these usually get different tiles.
-    int num2 = (int)(((uint)((int)(centre.X * 1703f) ^ (int)(centre.Y * 2719f) ^ (int)(centre.Z * 1381f)) ^ (uint)((int)(vector.X * 127f + vector.Z * 311f + shade * 101f))) % 16u);
+    int tile = (int)(((uint)((int)(centre.X * 1703f) ^ (int)(centre.Y * 2719f) ^ (int)(centre.Z * 1381f)) ^ (uint)((int)(normal.X * 127f + normal.Z * 311f + shade * 101f))) % 16u);
     // Tiles form a 4x4 grid of 64 px cells on a 256 px atlas, inset 9 px from the cell corner.
-    Vector2 s = new Vector2(num2 % 4 * 64 + 9, num2 / 4 * 64 + 9) / 256f;
+    Vector2 tileOrigin = new Vector2(tile % 4 * 64 + 9, tile / 4 * 64 + 9) / 256f;
     // Fan triangulation from point 0, which is correct only for convex polygons.
-    for (int num3 = 1; num3 < points.Length - 1; num3++)
+    for (int i = 1; i < points.Length - 1; i++)
     {
-      Vector3 vector8 = points[0];
-      Vector3 vector9 = points[num3];
-      Vector3 vector10 = points[num3 + 1];
-      Vector3 vector11 = Vector3.Normalize(Vector3.Cross(vector9 - vector8, vector10 - vector8));
+      Vector3 p0 = points[0];
+      Vector3 p1 = points[i];
+      Vector3 p2 = points[i + 1];
+      Vector3 triangleNormal = Vector3.Normalize(Vector3.Cross(p1 - p0, p2 - p0));
       int count = Vertices.Count;
-      Vector3[] array3 = new Vector3[3] { vector8, vector9, vector10 };
-      foreach (Vector3 vector12 in array3)
+      foreach (Vector3 corner in new[] { p0, p1, p2 })
       {
-        Vector3 vector13 = centre + vector12;
-        Vertices.Add(vector13);
-        Normals.Add(vector11);
-        UV.Add(new Vector2(Vector3.Dot(vector13, v), Vector3.Dot(vector13, w)) * 1.6f);
-        AtlasUV.Add(s + (UV[UV.Count - 1] - vector3) * num * 0.1796875f);
+        Vector3 world = centre + corner;
+        Vertices.Add(world);
+        Normals.Add(triangleNormal);
+        UV.Add(new Vector2(Vector3.Dot(world, v), Vector3.Dot(world, w)) * 1.6f);
+        AtlasUV.Add(tileOrigin + (UV[UV.Count - 1] - uvMin) * fit * 0.1796875f);
         Shades.Add(shade);
       }
       Triangles.Add(count);
@@ -317,16 +311,16 @@ internal sealed class ChimneyGeometry
   {
     int count = Vertices.Count;
     // Throws before anything is appended, so a failed call leaves this mesh unchanged.
-    if (!Matrix4x4.Invert(transform, out var result))
+    if (!Matrix4x4.Invert(transform, out var inverse))
     {
       throw new ArgumentException("Singular mesh transform");
     }
-    Matrix4x4 matrix = Matrix4x4.Transpose(result);
+    Matrix4x4 normalMatrix = Matrix4x4.Transpose(inverse);
     for (int i = 0; i < source.Vertices.Count; i++)
     {
       Vertices.Add(Vector3.Transform(source.Vertices[i], transform));
       // Normals use the inverse transpose so they stay perpendicular under non-uniform scale.
-      Normals.Add(Vector3.Normalize(Vector3.TransformNormal(source.Normals[i], matrix)));
+      Normals.Add(Vector3.Normalize(Vector3.TransformNormal(source.Normals[i], normalMatrix)));
       // Offsets UV by the translation so placed copies do not show identical texture. AtlasUV
       // stays tile-local and is not offset.
       UV.Add(source.UV[i] + new Vector2(transform.M41 * 0.73f + transform.M43 * 0.31f, transform.M42 * 0.83f + transform.M43 * 0.23f));
@@ -389,21 +383,20 @@ internal sealed class ChimneyGeometry
       }
       result.Face(points, centre, shade);
     }
-    Vector3[] array = surface;
-    foreach (Vector3 vector in array)
+    foreach (Vector3 point in surface)
     {
-      centre += vector;
+      centre += point;
     }
     // Centre of the solid: polygon centroid plus half the extrusion. It anchors Face's outward
     // test.
-    centre = centre / (float)surface.Length + extrusion / 2f;
-    Vector3[] array2 = new Vector3[surface.Length];
-    for (int j = 0; j < array2.Length; j++)
+    centre = centre / surface.Length + extrusion / 2f;
+    Vector3[] top = new Vector3[surface.Length];
+    for (int j = 0; j < top.Length; j++)
     {
-      array2[j] = surface[j] + extrusion;
+      top[j] = surface[j] + extrusion;
     }
     AddFace((Vector3[])surface.Clone());
-    AddFace(array2);
+    AddFace(top);
     for (int k = 0; k < surface.Length; k++)
     {
       AddFace(new Vector3[4]
