@@ -84,16 +84,16 @@ internal sealed class ModuleGeometry
             foreach (var side in new[] { -1, 1 })
                 foreach (var other in new[] { -1, 1 })
                 {
-                    // The course count here and the loop bound below must agree, or the mortar
-                    // core no longer fills the bricks. Pillar tops: 0.18+3×0.16=0.66 for the top
+                    // The loop below lays the same courses, so the mortar core fills the bricks.
+                    // Pillar tops: 0.18+3×0.16=0.66 for the top
                     // ring, 0.18+3×0.18=0.72 for the roof base, 0.18+2×0.16=0.5 for the arch
                     // springing.
                     var courses = kind == ModuleKind.Arch ? 2 : 3;
                     var thickness = kind == ModuleKind.Grate ? 0.16f : 0.18f;
                     // The core is 0.07 thinner than the brick, so it stays hidden inside it.
                     module.Model.MortarBox(new Vector3(side * 0.4f, 0.18f + courses * courseHeight / 2f, other * 0.4f), new Vector3(thickness - 0.07f, courses * courseHeight, thickness - 0.07f));
-                    for (var course = 0; course < (kind == ModuleKind.Arch ? 2 : 3); course++)
-                        module.Box(new Vector3(side * 0.4f, 0.18f + (course + 0.5f) * courseHeight, other * 0.4f), new Vector3(kind == ModuleKind.Grate ? 0.16f : 0.18f, courseHeight - 0.004f, kind == ModuleKind.Grate ? 0.16f : 0.18f));
+                    for (var course = 0; course < courses; course++)
+                        module.Box(new Vector3(side * 0.4f, 0.18f + (course + 0.5f) * courseHeight, other * 0.4f), new Vector3(thickness, courseHeight - 0.004f, thickness));
                 }
 
             if (kind == ModuleKind.Open)
@@ -263,13 +263,12 @@ internal static class ModuleVentRoutes
             // Grate routes stop at 0.4 below the exit, but the rise from there must also be clear.
             // For other kinds the second check is a zero-length segment.
             var upper = kind == ModuleKind.Grate ? new Vector3(exit.X, 0.4f, exit.Z) : exit;
-            var final = upper;
-            if (!clear(position, final, radius) || !clear(upper, exit, radius)) continue;
-            var distance = Vector3.Distance(position, final);
+            if (!clear(position, upper, radius) || !clear(upper, exit, radius)) continue;
+            var distance = Vector3.Distance(position, upper);
             if (distance < best)
             {
                 best = distance;
-                target = final;
+                target = upper;
             }
         }
 

@@ -61,9 +61,9 @@ namespace NarrowChimneys
                     for (int i=0;i<hits.Length;i++)
                     {
                         var hit = hits[i]; if (hit.GetComponentInParent<WearNTear>() == wear) continue;
-                        var support2 = hit.GetComponentInParent<WearNTear>(); var wear2 = support2 ? support2.GetComponent<ZNetView>() : null;
-                        string actual = support2 && wear2 && wear2.IsValid() ? currentSupport.Invoke(support2, null).ToString() : "not available";
-                        NarrowChimneysPlugin.Log.LogInfo($"Support neighbour: {hit.name}, layer={hit.gameObject.layer}, body={(hit.attachedRigidbody ? hit.attachedRigidbody.name : "none")}, supports={(support2 ? support2.m_supports.ToString() : "world solid")}, material={(support2 ? support2.m_materialType.ToString() : "terrain/static")}, actualSupport={actual}");
+                        var neighbour = hit.GetComponentInParent<WearNTear>(); var neighbourView = neighbour ? neighbour.GetComponent<ZNetView>() : null;
+                        string actual = neighbour && neighbourView && neighbourView.IsValid() ? currentSupport.Invoke(neighbour, null).ToString() : "not available";
+                        NarrowChimneysPlugin.Log.LogInfo($"Support neighbour: {hit.name}, layer={hit.gameObject.layer}, body={(hit.attachedRigidbody ? hit.attachedRigidbody.name : "none")}, supports={(neighbour ? neighbour.m_supports.ToString() : "world solid")}, material={(neighbour ? neighbour.m_materialType.ToString() : "terrain/static")}, actualSupport={actual}");
                     }
                 }
             }
@@ -209,7 +209,7 @@ namespace NarrowChimneys
             var vertices = new List<Vector3>(); var normals = new List<Vector3>(); var uvs = new List<Vector2>(); var colours = new List<UnityEngine.Color>();
             for (int index = 0; index < data.Vertices.Count; index++)
             {
-                var vertex = data.Vertices[index]; var normal = data.Normals[index]; var uv = data.UV[index]; _ = uv;
+                var vertex = data.Vertices[index]; var normal = data.Normals[index];
                 vertices.Add(new Vector3(vertex.X, vertex.Y, vertex.Z)); normals.Add(new Vector3(normal.X, normal.Y, normal.Z)); var atlas = collider ? data.UV[index] : data.AtlasUV[index]; uvs.Add(new Vector2(atlas.X, atlas.Y)); colours.Add(UnityEngine.Color.white);
             }
             Mesh mesh = new Mesh { name = "NC_BevelledStoneShaft" };

@@ -339,17 +339,17 @@ namespace NarrowChimneys
             {
                 // Repeats the spawner's own overlap test with its position, radius and mask. A
                 // full 32-entry buffer means the hit list may be truncated.
-                int c = Physics.OverlapSphereNonAlloc(__instance.transform.position, __instance.m_testRadius, hits,
+                int hitCount = Physics.OverlapSphereNonAlloc(__instance.transform.position, __instance.m_testRadius, hits,
                     __instance.m_testMask.value, QueryTriggerInteraction.UseGlobal);
                 var names = new List<string>();
-                for (int i = 0; i < c; i++)
+                for (int i = 0; i < hitCount; i++)
                 {
                     // Entries are cleared after reading so the static buffer holds no colliders
                     // between calls. Destroyed colliders are skipped.
-                    Collider h = hits[i]; hits[i] = null; if (!h) continue;
-                    if (names.Count < 12) names.Add($"{h.name}:layer={LayerMask.LayerToName(h.gameObject.layer)},smoke={(bool)h.GetComponentInParent<Smoke>()},trigger={h.isTrigger}");
+                    Collider hit = hits[i]; hits[i] = null; if (!hit) continue;
+                    if (names.Count < 12) names.Add($"{hit.name}:layer={LayerMask.LayerToName(hit.gameObject.layer)},smoke={(bool)hit.GetComponentInParent<Smoke>()},trigger={hit.isTrigger}");
                 }
-                NarrowChimneysPlugin.Log.LogInfo($"Smoke blocked sample: blockedCalls={blocked}, source={__instance.GetInstanceID()}, interval={__instance.m_interval:F3}, testRadius={__instance.m_testRadius}, testMask={__instance.m_testMask.value}; localHits={c}{(c==hits.Length?"+ truncated":"")}; {string.Join(";", names)}. Result includes any ventilation patches; no hits may mean route blockage. Higher spawn frequency does not bypass native TestBlocked.");
+                NarrowChimneysPlugin.Log.LogInfo($"Smoke blocked sample: blockedCalls={blocked}, source={__instance.GetInstanceID()}, interval={__instance.m_interval:F3}, testRadius={__instance.m_testRadius}, testMask={__instance.m_testMask.value}; localHits={hitCount}{(hitCount==hits.Length?"+ truncated":"")}; {string.Join(";", names)}. Result includes any ventilation patches; no hits may mean route blockage. Higher spawn frequency does not bypass native TestBlocked.");
             }
             catch (Exception ex) { NarrowChimneysPlugin.ErrorOnce("Smoke blockage diagnostics failed", ex); }
         }
@@ -442,9 +442,8 @@ namespace NarrowChimneys
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            List<CodeInstruction> code = new List<CodeInstruction>(instructions);
             int replaced = 0; List<CodeInstruction> replacement = new List<CodeInstruction>();
-            foreach (CodeInstruction instruction in code)
+            foreach (CodeInstruction instruction in instructions)
             {
                 // Matches only the generic Instantiate<GameObject> overload with three parameters.
                 if (instruction.opcode == OpCodes.Call && instruction.operand is MethodInfo m

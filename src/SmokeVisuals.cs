@@ -69,14 +69,14 @@ namespace NarrowChimneys
                         QueryTriggerInteraction.Ignore);
                     // True here means the candidate sphere is clear. It starts clear unless the
                     // buffer filled, and any non-smoke collider makes it not clear.
-                    bool solidOverlap = candidateHits < buffer.Length;
+                    bool clear = candidateHits < buffer.Length;
                     for (int j = 0; j < candidateHits; j++)
                     {
                         Collider collider = buffer[j];
                         buffer[j] = null;
-                        if (collider && !collider.GetComponentInParent<Smoke>()) solidOverlap = false;
+                        if (collider && !collider.GetComponentInParent<Smoke>()) clear = false;
                     }
-                    if (solidOverlap) lower = candidate; else upper = candidate;
+                    if (clear) lower = candidate; else upper = candidate;
                 }
                 // The largest radius proven clear, or zero if no step ran or none was clear.
                 nearest = lower;

@@ -48,9 +48,9 @@ namespace NarrowChimneys {
             // On recovery the cache is rebuilt at once from stone_wall_1x1. If that prefab is
             // missing, nothing is rebuilt and the fault stays logged.
             if (deviceFault) {
-                GameObject mesh = sources.Find(p => p.name == "stone_wall_1x1");
-                if (mesh) {
-                    try { Create(mesh); }
+                GameObject wall = sources.Find(p => p.name == "stone_wall_1x1");
+                if (wall) {
+                    try { Create(wall); }
                     catch (Exception exception) { NarrowChimneysPlugin.ErrorOnce("Visual cache recovery failed", exception); }
                 }
             }
@@ -145,19 +145,19 @@ namespace NarrowChimneys {
                 // The flat normal is R=255, G=128, B=255, A=128. X is read from alpha and Y from
                 // green, so both sit near zero.
                 Texture2D aligned = Texture(normal, size, "NC_AlignedNormal053", true, textures), flat = Texture(new byte[] { 255, 128, 255, 128 }, 1, "NC_FlatNormal053", true, textures);
-                Texture2D dimensional = Texture(new byte[] { 0, 0, 0, 255 }, 1, "NC_Black053", true, textures);
+                Texture2D black = Texture(new byte[] { 0, 0, 0, 255 }, 1, "NC_Black053", true, textures);
                 Texture2D metalMask = Texture(new byte[] { 255, 255, 255, 255 }, 1, "NC_MetalMask053", true, textures);
                 cached = new Material[6]; diagnostic = new Material[6];
                 float[] tint = { 0.96f, 1f, 1.035f };
-                for (int slot2 = 0; slot2 < 6; slot2++) {
+                for (int surfaceSlot = 0; surfaceSlot < 6; surfaceSlot++) {
                     // Slots 0–2 are tinted stone, slot 4 is a darker stone and slot 3 is mortar.
                     // Slot 5 is darkened mortar made metallic below.
-                    bool stone = slot2 < 3 || slot2 == 4;
+                    bool stone = surfaceSlot < 3 || surfaceSlot == 4;
                     byte[] image; int textureSize;
                     if (stone) {
                         textureSize = size;
                         image = (byte[])albedo.Clone();
-                        float scaleTint = slot2 == 4 ? 0.94f : tint[slot2];
+                        float scaleTint = surfaceSlot == 4 ? 0.94f : tint[surfaceSlot];
                         // Channels are capped at 215, so bright stone never goes near white.
                         // Example: 230 × 1.035 = 238 becomes 215. Alpha is forced opaque.
                         for (int i = 0; i < image.Length; i += 4) { image[i] = (byte)Mathf.Clamp(image[i] * scaleTint, 0, 215); image[i + 1] = (byte)Mathf.Clamp(image[i + 1] * scaleTint, 0, 215); image[i + 2] = (byte)Mathf.Clamp(image[i + 2] * scaleTint, 0, 215); image[i + 3] = 255; }
@@ -166,20 +166,20 @@ namespace NarrowChimneys {
                         textureSize = 64;
                         image = SurfacePalette.Mortar(textureSize);
                         // Example: a mortar pixel of 200,200,200 becomes 140,146,156.
-                        if (slot2 == 5) for (int i = 0; i < image.Length; i += 4) { image[i] = (byte)(image[i] * 0.70f); image[i + 1] = (byte)(image[i + 1] * 0.73f); image[i + 2] = (byte)(image[i + 2] * 0.78f); }
+                        if (surfaceSlot == 5) for (int i = 0; i < image.Length; i += 4) { image[i] = (byte)(image[i] * 0.70f); image[i + 1] = (byte)(image[i + 1] * 0.73f); image[i + 2] = (byte)(image[i + 2] * 0.78f); }
                     }
-                    Texture2D visual = Texture(image, textureSize, "NC_Surface053_" + slot2, false, textures);
-                    cached[slot2] = Build(original, visual, stone ? aligned : flat, dimensional, slot2, false, textures);
+                    Texture2D visual = Texture(image, textureSize, "NC_Surface053_" + surfaceSlot, false, textures);
+                    cached[surfaceSlot] = Build(original, visual, stone ? aligned : flat, black, surfaceSlot, false, textures);
                     // Overrides the black metallic map and zero alpha-gloss that Build sets.
-                    if (slot2 == 5) { cached[slot2].SetTexture("_MetallicTex", metalMask); Set(cached[slot2], "_MetallicAlphaGloss", 0.12f); }
+                    if (surfaceSlot == 5) { cached[surfaceSlot].SetTexture("_MetallicTex", metalMask); Set(cached[surfaceSlot], "_MetallicAlphaGloss", 0.12f); }
                     // Diagnostic surfaces are flat, single-colour 1×1 maps so each slot is told
                     // apart by colour alone.
-                    System.Numerics.Vector3 c = SurfacePalette.DebugColor(slot2); Texture2D colorMap = Texture(new byte[] { (byte)(c.X * 255), (byte)(c.Y * 255), (byte)(c.Z * 255), 255 }, 1, "NC_Role053_" + slot2, false, textures);
-                    diagnostic[slot2] = Build(original, colorMap, flat, dimensional, slot2, true, textures);
+                    System.Numerics.Vector3 c = SurfacePalette.DebugColor(surfaceSlot); Texture2D colorMap = Texture(new byte[] { (byte)(c.X * 255), (byte)(c.Y * 255), (byte)(c.Z * 255), 255 }, 1, "NC_Role053_" + surfaceSlot, false, textures);
+                    diagnostic[surfaceSlot] = Build(original, colorMap, flat, black, surfaceSlot, true, textures);
                 }
                 // Uses slot 3 with debug on, so it renders white-tinted, flat and nearly matte in
                 // solid green.
-                VentMaterial = Build(original, Texture(new byte[] { 24, 196, 58, 255 }, 1, "NC_VentOutline053", false, textures), flat, dimensional, 3, true, textures);
+                VentMaterial = Build(original, Texture(new byte[] { 24, 196, 58, 255 }, 1, "NC_VentOutline053", false, textures), flat, black, 3, true, textures);
                 // Ownership moves to the release list only after every step succeeded.
                 owned.AddRange(textures);
                 GenerationCount++;
