@@ -131,7 +131,7 @@ namespace NarrowChimneys {
                     PreviewAtlas = MasonryAtlas.Build(originalAlbedo, originalNormal, color.width, color.height, coverage.ToArray(), triangles.ToArray());
                     // The atlas maps are taken as 256×256. Texture reads size×size×4 bytes, 262144
                     // here.
-                    albedo = PreviewAtlas.Albedo; normal = PreviewAtlas.Normal; size = 256;
+                    albedo = PreviewAtlas.Albedo; normal = PreviewAtlas.Normal; size = MasonryAtlas.Size;
                     var rectangles = new List<string>();
                     foreach (MasonryAtlas.Fragment f in PreviewAtlas.Fragments) rectangles.Add($"({f.X},{f.Y},{f.Width},{f.Height})");
                     NarrowChimneysPlugin.Log.LogInfo($"NC atlas UV audit: sources=[{string.Join(";", coverageNames)}], material={original.name}, shader={original.shader.name}, albedo={color.name} {color.width}x{color.height}, normal={bump.name}, UV-covered source pixel rectangles=[{string.Join(";", rectangles)}], padding={8}, orientations unchanged; runtime resources only");
